@@ -1,0 +1,20 @@
+namespace NugetUpdate.Tests;
+
+public class UpdateTests
+{
+    [Fact]
+    public void Update_raises_pins_within_their_major_adds_unpinned_references_and_lists_the_props_in_the_solution()
+    {
+        var sandbox = new Sandbox();
+        sandbox.Package("Alpha", "1.0.0 1.4.0 2.0.0");
+        sandbox.Package("Beta", "3.1.0 3.2.0");
+        sandbox.Pins("Alpha=1.0.0");
+        sandbox.Write("app/App.csproj", "<Project Sdk=\"Microsoft.NET.Sdk\"><PropertyGroup><TargetFramework>net10.0</TargetFramework></PropertyGroup><ItemGroup><PackageReference Include=\"Alpha\" /><PackageReference Include=\"Beta\" /></ItemGroup></Project>");
+
+        Assert.Equal(0, sandbox.Run());
+
+        Assert.Equal("1.4.0", sandbox.Pin("Alpha"));
+        Assert.Equal("3.2.0", sandbox.Pin("Beta"));
+        Assert.Contains("Directory.Packages.props = Directory.Packages.props", sandbox.Read("App.sln"));
+    }
+}
