@@ -97,21 +97,22 @@ internal class Program
                 builder.Services.AddSingleton<NugetLogger>();
                 var host = builder.Build();
                 // The host is built before this check, so a missing directory still pays for host
-                // setup but exits with code 0, not 1.
+                // setup, then exits with code 1.
                 if (!Directory.Exists(dir))
                 {
                     Console.WriteLine($"Directory '{dir}' does not exist.");
-                    return;
+                    return 1;
                 }
                 var updater = host.Services.GetRequiredService<NugetPackageUpdater>();
                 await updater.UpdateAllPackagesAsync(dir, selectionOptions, filterPatterns, configFile, dedup, cancellationToken);
+                return 0;
             }
             catch (Exception ex)
             {
                 Log.Fatal(ex, "Application terminated unexpectedly");
-                // Setting ExitCode here instead of rethrowing keeps the finally block's flush in
-                // effect and lets InvokeAsync return normally.
-                Environment.ExitCode = 1;
+                // Returning 1 here instead of rethrowing keeps the finally block's flush in effect
+                // and hands the exit code to InvokeAsync.
+                return 1;
             }
             finally
             {
@@ -120,8 +121,8 @@ internal class Program
                 await Log.CloseAndFlushAsync();
             }
         });
-        // InvokeAsync runs the action above and returns the exit code; cancellation (such as
-        // Ctrl+C) reaches the updater through the token.
+        // InvokeAsync runs the action above and returns its exit code, or a non-zero one for a
+        // parse error; cancellation (such as Ctrl+C) reaches the updater through the token.
         return await rootCommand.Parse(args).InvokeAsync();
     }
 }

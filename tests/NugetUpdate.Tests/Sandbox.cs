@@ -58,8 +58,9 @@ internal sealed class Sandbox
             .Where(element => (string?)element.Attribute("Include") == id).Select(element => (string?)element.Attribute("Version")).SingleOrDefault();
 
     /// <summary>Runs the tool's entry point on the solution folder with this sandbox's nuget.config.</summary>
-    public int Run(params string[] options) => RunIn(Root, options);
+    public int Run(params string[] options) => Execute([Root, "--config-file", Config, .. options]);
 
-    public int RunIn(string directory, params string[] options) =>
-        (int)typeof(NugetPackageUpdater).Assembly.EntryPoint!.Invoke(null, [new[] { directory, "--config-file", Config }.Concat(options).ToArray()])!;
+    /// <summary>Runs the tool's entry point with exactly these arguments and returns its exit code.</summary>
+    public static int Execute(params string[] args) =>
+        (int)typeof(NugetPackageUpdater).Assembly.EntryPoint!.Invoke(null, [args])!;
 }

@@ -17,4 +17,16 @@ public class UpdateTests
         Assert.Equal("3.2.0", sandbox.Pin("Beta"));
         Assert.Contains("Directory.Packages.props = Directory.Packages.props", sandbox.Read("App.sln"));
     }
+
+    [Fact]
+    public void Exit_code_is_zero_for_a_good_run_and_non_zero_for_a_failed_run_a_missing_folder_or_a_parse_error()
+    {
+        var sandbox = new Sandbox();
+        sandbox.Pins();
+
+        Assert.Equal(0, sandbox.Run());
+        Assert.Equal(1, Sandbox.Execute(sandbox.Root, "--config-file", Path.Combine(sandbox.Root, "missing.config")));
+        Assert.Equal(1, Sandbox.Execute(Path.Combine(sandbox.Root, "no-such-folder")));
+        Assert.NotEqual(0, Sandbox.Execute(sandbox.Root, sandbox.Root));
+    }
 }
