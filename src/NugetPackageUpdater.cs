@@ -45,7 +45,7 @@ public class NugetPackageUpdater
 		if (solution_files.Length == 0)
 		{
 			// Walk up the directory tree (max 10 levels) to find a solution file
-			var parent = Path.GetDirectoryName(solution_directory);
+			var parent = Path.GetDirectoryName(Path.GetFullPath(solution_directory));
 			var max_levels = 10;
 			var current_level = 0;
 
