@@ -43,6 +43,9 @@ internal sealed class Sandbox
         }
     }
 
+    /// <summary>A nuspec dependency on <paramref name="id"/> in <paramref name="range"/>, for <see cref="Package"/>.</summary>
+    public static string Requires(string id, string range) => $"<dependency id=\"{id}\" version=\"{range}\" />";
+
     public void Write(string path, string text)
     {
         var full_path = Path.Combine(Root, path);

@@ -8,13 +8,15 @@ public class UpdateTests
         var sandbox = new Sandbox();
         sandbox.Package("Alpha", "1.0.0 1.4.0 2.0.0");
         sandbox.Package("Beta", "3.1.0 3.2.0");
-        sandbox.Pins("Alpha=1.0.0");
+        sandbox.Pins("Alpha=1.0.0", "Unknown=1.0", "Broken=not-a-version");
         sandbox.Write("app/App.csproj", "<Project Sdk=\"Microsoft.NET.Sdk\"><PropertyGroup><TargetFramework>net10.0</TargetFramework></PropertyGroup><ItemGroup><PackageReference Include=\"Alpha\" /><PackageReference Include=\"Beta\" /></ItemGroup></Project>");
 
         Assert.Equal(0, sandbox.Run());
 
         Assert.Equal("1.4.0", sandbox.Pin("Alpha"));
         Assert.Equal("3.2.0", sandbox.Pin("Beta"));
+        Assert.Equal("1.0", sandbox.Pin("Unknown"));
+        Assert.Equal("not-a-version", sandbox.Pin("Broken"));
         Assert.Contains("Directory.Packages.props = Directory.Packages.props", sandbox.Read("App.sln"));
     }
 
