@@ -259,12 +259,15 @@ internal sealed class DependencyConstraintResolver
         foreach (PackageDependency dependency in dependencies)
         {
             // Dependencies that are not restored, or that are already satisfied, impose nothing. A
+            // member of the same unit moves with it, so it is checked at the candidate version. A
             // violation counts as resolvable only through the raise path, not by lowering.
-            if (!TryGetVersion(dependency.Id, out NuGetVersion? dependency_version) ||
+            bool in_unit = GetUnitMembers(package_id).Contains(dependency.Id, StringComparer.OrdinalIgnoreCase);
+            NuGetVersion? dependency_version = version;
+            if ((!in_unit && !TryGetVersion(dependency.Id, out dependency_version)) ||
                 dependency.VersionRange.Satisfies(dependency_version))
                 continue;
 
-            bool raisable = IsBelowMinimum(dependency.VersionRange, dependency_version) &&
+            bool raisable = !in_unit && IsBelowMinimum(dependency.VersionRange, dependency_version) &&
                             CanRaise(dependency.Id) &&
                             await FindRaiseAsync(dependency.Id, dependency.VersionRange, cancellation_token) is not null;
             if (!raisable)

@@ -190,7 +190,7 @@ public class NugetPackageUpdater
 		if (config_file_path != null)
 			logger.LogInformation("Using NuGet config file {config_file_path} exclusively", Path.GetFullPath(config_file_path));
 
-		var feed = new SourceRepositoryNugetFeed(nuget_configuration, nuget_logger, logger_factory.CreateLogger<SourceRepositoryNugetFeed>());
+		using var feed = new SourceRepositoryNugetFeed(nuget_configuration, nuget_logger, logger_factory.CreateLogger<SourceRepositoryNugetFeed>());
 		var version_selector = new NugetVersionSelector(feed, logger_factory.CreateLogger<NugetVersionSelector>());
 
 		// Directory.Build.props files are read too, because target frameworks are often set there
@@ -242,8 +242,8 @@ public class NugetPackageUpdater
 	{
 		var props_file = Path.Combine(solution_directory, "Directory.Packages.props");
 
-		// Create file if it doesn't exist
-		if (!File.Exists(props_file) || !File.ReadAllText(props_file).Contains("PackageVersion"))
+		// Create file if it doesn't exist, or if it has no PackageVersion and no ItemGroup to add to
+		if (!File.Exists(props_file) || !File.ReadAllText(props_file).Contains("PackageVersion") && !File.ReadAllText(props_file).Contains("</ItemGroup>"))
 			File.WriteAllText(props_file,
 @"<Project>
   <PropertyGroup>
@@ -692,7 +692,7 @@ public class NugetPackageUpdater
 	private IReadOnlyList<string> ReadPackageVersionFromProjectFile(string csproj_file)
 	{
 		var package_ids = new HashSet<string>();
-		var reader = XmlReader.Create(csproj_file);
+		using var reader = XmlReader.Create(csproj_file);
 
 		while (reader.ReadToFollowing("PackageReference"))
 		{

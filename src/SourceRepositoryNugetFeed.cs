@@ -11,7 +11,7 @@ using NuGet.Versioning;
 /// <summary>
 ///   Implements <see cref="INugetFeed"/> by querying the configured package sources through <see cref="SourceRepository"/> instances.
 /// </summary>
-public sealed class SourceRepositoryNugetFeed : INugetFeed
+public sealed class SourceRepositoryNugetFeed : INugetFeed, IDisposable
 {
     /// <summary>
     ///   The source used when NuGet.Config does not contain one.
@@ -202,4 +202,9 @@ public sealed class SourceRepositoryNugetFeed : INugetFeed
 
         return Array.Empty<PackageDependencyGroup>();
     }
+
+    /// <summary>
+    ///   Disposes the shared cache context, which removes its temporary download folder.
+    /// </summary>
+    public void Dispose() => _cache.Dispose();
 }

@@ -122,17 +122,22 @@ public class JobTests
     [Theory]
     [InlineData(new string[0], "1.1.0")]
     [InlineData(new[] { "--skip-dependency-check" }, "1.2.0")]
+    [InlineData(new[] { "--group-by-repository" }, "1.1.0")]
     public void Dependency_check_holds_back_a_dependent_whose_newest_version_needs_what_cannot_be_had(string[] options, string expected)
     {
         var sandbox = new Sandbox();
-        sandbox.Package("Alpha", "1.0.0 1.1.0");
-        sandbox.Package("Alpha", "1.2.0", dependencies: Sandbox.Requires("Gamma", "[5.0.0, )"));
+        const string repository = "https://example.com/alpha.git";
+        sandbox.Package("Alpha", "1.0.0 1.1.0", repository);
+        sandbox.Package("Alpha", "1.2.0", repository, Sandbox.Requires("Gamma", "[5.0.0, )"));
+        foreach (var version in new[] { "1.0.0", "1.1.0", "1.2.0" })
+            sandbox.Package("Alpha.Ext", version, repository, Sandbox.Requires("Alpha", $"[{version}]"));
         sandbox.Package("Gamma", "1.0.0");
-        sandbox.Pins("Alpha=1.0.0", "Gamma=1.0.0");
+        sandbox.Pins("Alpha=1.0.0", "Alpha.Ext=1.0.0", "Gamma=1.0.0");
 
         sandbox.Run(options);
 
         Assert.Equal(expected, sandbox.Pin("Alpha"));
+        Assert.Equal(expected, sandbox.Pin("Alpha.Ext"));
         Assert.Equal("1.0.0", sandbox.Pin("Gamma"));
     }
 
