@@ -243,7 +243,8 @@ public class NugetPackageUpdater
 		var props_file = Path.Combine(solution_directory, "Directory.Packages.props");
 
 		// Create file if it doesn't exist, or if it has no PackageVersion and no ItemGroup to add to
-		if (!File.Exists(props_file) || !File.ReadAllText(props_file).Contains("PackageVersion") && !File.ReadAllText(props_file).Contains("</ItemGroup>"))
+		var existing_text = File.Exists(props_file) ? File.ReadAllText(props_file) : null;
+		if (existing_text is null || !existing_text.Contains("PackageVersion") && !existing_text.Contains("</ItemGroup>"))
 			File.WriteAllText(props_file,
 @"<Project>
   <PropertyGroup>
