@@ -138,7 +138,7 @@ public class NugetPackageUpdater
 		}
 
 		// Extract package names from csproj files
-		var used_packages = new HashSet<string>((csproj_files.Concat(buildPropsFiles)).SelectMany(ReadPackageVersionFromProjectFile), StringComparer.OrdinalIgnoreCase);
+		var used_packages = new HashSet<string>((csproj_files.Concat(buildPropsFiles)).SelectMany(ReadPackageReferencesFromProjectFile), StringComparer.OrdinalIgnoreCase);
 		// Ids that are referenced but have no central version get an empty current version.
 		// FormatPinnedVersion then treats the empty pin as unparseable and writes the chosen
 		// target.
@@ -690,7 +690,7 @@ public class NugetPackageUpdater
 	/// Returns each Include value once, compared with exact case. Callers merge the results into a
 	/// set that ignores case.
 	/// </summary>
-	private IReadOnlyList<string> ReadPackageVersionFromProjectFile(string csproj_file)
+	private IReadOnlyList<string> ReadPackageReferencesFromProjectFile(string csproj_file)
 	{
 		var package_ids = new HashSet<string>();
 		using var reader = XmlReader.Create(csproj_file);

@@ -43,7 +43,7 @@ public sealed class SourceRepositoryNugetFeed : INugetFeed, IDisposable
         _nuget_logger = nuget_logger;
         _logger = logger;
 
-        var nuget_com_repository = Repository.Factory.GetCoreV3(DefaultSource);
+        var nuget_org_repository = Repository.Factory.GetCoreV3(DefaultSource);
         var provider = new SourceRepositoryProvider(new PackageSourceProvider(settings), Repository.Provider.GetCoreV3());
 
         var repositories = new List<SourceRepository>();
@@ -51,7 +51,7 @@ public sealed class SourceRepositoryNugetFeed : INugetFeed, IDisposable
         // "nuget.org" 3, so lookups try local feeds first and the public gallery last. OrderBy is
         // stable, so sources of equal rank keep their NuGet.Config order. DefaultIfEmpty puts
         // nuget.org in only when the provider returns no repositories.
-        repositories.AddRange(provider.GetRepositories().DefaultIfEmpty(nuget_com_repository).OrderBy(
+        repositories.AddRange(provider.GetRepositories().DefaultIfEmpty(nuget_org_repository).OrderBy(
           o => o.PackageSource.IsLocal
             ? 1
             : o.PackageSource.Source.Contains("nuget.org")
