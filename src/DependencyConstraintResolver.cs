@@ -302,10 +302,7 @@ internal sealed class DependencyConstraintResolver
             // range are dropped before that.
             if (common_versions is null)
             {
-                HashSet<NuGetVersion> versions = new();
-                foreach (NuGetVersion version in member_versions)
-                    versions.Add(version);
-                common_versions = versions;
+                common_versions = [.. member_versions];
             }
             else
             {
@@ -353,10 +350,7 @@ internal sealed class DependencyConstraintResolver
             NuGetVersion[] versions = _candidates_by_id.GetValueOrDefault(member_id) ?? System.Array.Empty<NuGetVersion>();
             if (common_versions is null)
             {
-                HashSet<NuGetVersion> versions_by_value = new();
-                foreach (NuGetVersion version in versions)
-                    versions_by_value.Add(version);
-                common_versions = versions_by_value;
+                common_versions = [.. versions];
             }
             else
             {

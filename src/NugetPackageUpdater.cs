@@ -314,13 +314,9 @@ public class NugetPackageUpdater
 			versions.Add(match.Groups["version"].Value);
 		}
 
-		var result = new List<(string, IReadOnlyList<string>)>();
-
-		result.AddRange(ordered_ids
+		return [.. ordered_ids
 			.Where(package_id => versions_by_id[package_id].Count > 1)
-			.Select(package_id => (package_id, (IReadOnlyList<string>)versions_by_id[package_id])));
-
-		return result;
+			.Select(package_id => (package_id, (IReadOnlyList<string>)versions_by_id[package_id]))];
 	}
 
 	private int DeduplicatePackageVersions(string packages_props_path)
@@ -533,11 +529,7 @@ public class NugetPackageUpdater
 			}
 		}
 
-		var result = new List<NuGet.Frameworks.NuGetFramework>();
-
-		result.AddRange(frameworks.OrderBy(o => o.GetShortFolderName(), StringComparer.OrdinalIgnoreCase));
-
-		return result;
+		return [.. frameworks.OrderBy(o => o.GetShortFolderName(), StringComparer.OrdinalIgnoreCase)];
 	}
 
 	private static string[] FindFilesInSolution(string solution_directory, string search_pattern)

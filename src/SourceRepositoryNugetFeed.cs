@@ -46,18 +46,16 @@ public sealed class SourceRepositoryNugetFeed : INugetFeed, IDisposable
         var nuget_org_repository = Repository.Factory.GetCoreV3(DefaultSource);
         var provider = new SourceRepositoryProvider(new PackageSourceProvider(settings), Repository.Provider.GetCoreV3());
 
-        var repositories = new List<SourceRepository>();
         // Ranks local sources 1, other remote feeds 2 and any source whose address contains
         // "nuget.org" 3, so lookups try local feeds first and the public gallery last. OrderBy is
         // stable, so sources of equal rank keep their NuGet.Config order. DefaultIfEmpty puts
         // nuget.org in only when the provider returns no repositories.
-        repositories.AddRange(provider.GetRepositories().DefaultIfEmpty(nuget_org_repository).OrderBy(
+        Sources = [.. provider.GetRepositories().DefaultIfEmpty(nuget_org_repository).OrderBy(
           o => o.PackageSource.IsLocal
             ? 1
             : o.PackageSource.Source.Contains("nuget.org")
               ? 3
-              : 2));
-        Sources = repositories.AsReadOnly();
+              : 2)];
 
         foreach (var source in Sources)
         {
