@@ -496,9 +496,9 @@ internal sealed class DependencyConstraintResolver
         if (!range.HasLowerBound)
             return false;
 
-        // Compares as SemanticVersion so that build metadata is ignored. An exclusive minimum
-        // equal to the version also counts as below, as in version 2.0 against (2.0, ).
-        int comparison = VersionComparer.Default.Compare((SemanticVersion)version, (SemanticVersion)range.MinVersion!);
+        // The default comparer ignores build metadata. An exclusive minimum equal to the version
+        // also counts as below, as in version 2.0 against (2.0, ).
+        int comparison = VersionComparer.Default.Compare(version, range.MinVersion!);
         return comparison < 0 || (comparison == 0 && !range.IsMinInclusive);
     }
 

@@ -316,7 +316,7 @@ public class NugetPackageUpdater
 
 		return [.. ordered_ids
 			.Where(package_id => versions_by_id[package_id].Count > 1)
-			.Select(package_id => (package_id, (IReadOnlyList<string>)versions_by_id[package_id]))];
+			.Select(package_id => (package_id, versions_by_id[package_id]))];
 	}
 
 	private int DeduplicatePackageVersions(string packages_props_path)
