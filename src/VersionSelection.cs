@@ -6,7 +6,7 @@ using NuGet.Versioning;
 
 /// <summary>
 ///   Describes how latest package versions are combined, including the repositories grouping and the
-///   newest <see cref="NugetPackage.Version">version</see> each package needs so all dependencies resolve together.
+///   newest version each package needs so all dependencies resolve together.
 /// </summary>
 /// <param name="AllowMajorUpdate">
 ///   Whether to update a package to a new major version when the specified criteria allow it.
@@ -44,8 +44,7 @@ public sealed record VersionSelectionResult(
   IReadOnlyList<DependencyAdjustment> DependencyAdjustments);
 
 /// <summary>
-///   Selects the newest <see cref="NugetPackage.Version">version</see> at which every package in a
-///   group can be updated together.
+///   The newest version at which every package in a repository group can be updated together.
 /// </summary>
 /// <param name="RepositoryUrl">
 ///   The repository the packages belong to or <see langword="null"/> for packages without one.
@@ -54,14 +53,14 @@ public sealed record VersionSelectionResult(
 ///   The packages belonging to the group.
 /// </param>
 /// <param name="TargetVersion">
-///   The selected version, the highest version below for which all packages have a newer version or
-///   <see langword="null"/> if a common version could not be determined.
+///   The selected version, the newest candidate that every member has, or <see langword="null"/> if
+///   there is none.
 /// </param>
 /// <param name="PackageIdsLackingCandidate">
-///   The packages that could not be grouped into the selected version (when it is not the highest common one).
+///   The members that lack the newest candidate, when no common version exists.
 /// </param>
 /// <param name="NewestCandidate">
-///   The highest versions for which the packages have a newer version (if it could be determined).
+///   The newest candidate of any member, or <see langword="null"/> if no member has one.
 /// </param>
 public sealed record RepositoryGroupSelection(
   string? RepositoryUrl,
