@@ -255,13 +255,14 @@ internal sealed class DependencyConstraintResolver
         NuGetVersion version,
         CancellationToken cancellation_token)
     {
+        string[] member_ids = GetUnitMembers(package_id);
         IReadOnlyList<PackageDependency> dependencies = await GetDependenciesAsync(package_id, version, cancellation_token);
         foreach (PackageDependency dependency in dependencies)
         {
             // Dependencies that are not restored, or that are already satisfied, impose nothing. A
             // member of the same unit moves with it, so it is checked at the candidate version. A
             // violation counts as resolvable only through the raise path, not by lowering.
-            bool in_unit = GetUnitMembers(package_id).Contains(dependency.Id, StringComparer.OrdinalIgnoreCase);
+            bool in_unit = member_ids.Contains(dependency.Id, StringComparer.OrdinalIgnoreCase);
             NuGetVersion? dependency_version = version;
             if ((!in_unit && !TryGetVersion(dependency.Id, out dependency_version)) ||
                 dependency.VersionRange.Satisfies(dependency_version))
